@@ -294,6 +294,10 @@ namespace Btil.Interop
         //returns the IMEI from the BREW device or an empty string if for some reason the IMEI cannot be retrieved
         public static string GetImei(uint handle)
         {
+            //just do nothing cause we couldn't find the system DLL
+            if (!_foundDll)
+                return string.Empty;
+
             // The 20 bytes hold a null-terminated ANSI string of up to 19 characters.
             IntPtr pImei = Marshal.AllocHGlobal(20);
 
