@@ -64,7 +64,7 @@ uint16_t BTIL_InitDevice(const char *targetId, uint32_t *handle)
 uint16_t BTIL_ReleaseDevice(uint32_t handle)
 {
     char fields[3][256];
-    return handle && find_phone(handle, NULL, fields) ? 0 : 1;
+    return find_phone(handle, NULL, fields) ? 0 : 1;
 }
 
 uint16_t SYSTEM_Initialize(void)
@@ -82,7 +82,7 @@ void SYSTEM_Terminate(void)
 static uint16_t get_number(uint32_t handle, int field, char *number)
 {
     char fields[3][256];
-    if (!systemInitialized || !handle || !find_phone(handle, NULL, fields) || !fields[field][0])
+    if (!systemInitialized || !find_phone(handle, NULL, fields) || !fields[field][0])
         return 1;
     snprintf(number, 20, "%s", fields[field]);
     return 0;
