@@ -3,7 +3,7 @@
    It is built once and installed under each of those names. The phones connected are the lines of
    the text file named by the environment variable STUB_DEVICES, <target id>|<IMEI>|<MEID>, where
    either number may be empty; a phone's handle is its line's number, from 1. The file is read at
-   each call. Every call returns 0 for success. */
+   each call. The calls that return a status return 0 for success. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>

@@ -25,7 +25,6 @@ namespace Btil.Interop.Tests
             var hostBin = Directory.CreateDirectory(Path.Combine(folder, "Host\\bin")).FullName;
             foreach (var dll in dlls)
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "btil.so"), Path.Combine(hostBin, dll));
-            File.WriteAllText(Path.Combine(folder, "devices.txt"), Devices);
             return folder;
         }
     }
@@ -47,13 +46,15 @@ namespace Btil.Interop.Tests
             var folder = StandIns.Install(dlls.Split(','));
             var registry = Path.Combine(folder, "registry.txt");
             File.WriteAllText(registry, key == null ? "" : $"HKEY_LOCAL_MACHINE\\{key}\\BMPBTILPath={folder}{pathEnd}\n");
+            var devices = Path.Combine(folder, "devices.txt");
+            File.WriteAllText(devices, StandIns.Devices);
 
             var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "1001" })
             {
                 RedirectStandardOutput = true
             };
             start.Environment["STUB_REGISTRY"] = registry;
-            start.Environment["STUB_DEVICES"] = Path.Combine(folder, "devices.txt");
+            start.Environment["STUB_DEVICES"] = devices;
             using var example = Process.Start(start);
             var output = example.StandardOutput.ReadToEnd();
             example.WaitForExit();
