@@ -199,7 +199,6 @@ namespace Btil.Interop
                         0,
                         RegistryUtil.KEY_QUERY_VALUE | registryHive,
                         out hKey);
-            // The opened key is never closed.
             if (BTILhKeyError == 0)
             {
                 int BmpBtilPathError = RegistryUtil.RegQueryValueEx(hKey,
@@ -214,6 +213,7 @@ namespace Btil.Interop
                 {
                     bmpBtilPath = stringBuilder.ToString();
                 }
+                RegistryUtil.RegCloseKey(hKey);
             }
 
             return bmpBtilPath;
@@ -300,27 +300,32 @@ namespace Btil.Interop
 
             // The 20 bytes hold a null-terminated ANSI string of up to 19 characters.
             IntPtr pImei = Marshal.AllocHGlobal(20);
-
-            //mimic Brew IDE here; try for an IMEI first and then fall back to an MEID if IMEI is not found
-            int btilReturnCode = BtilFunctions.GetImei(handle, pImei);
             string imei = string.Empty;
-            if (btilReturnCode == 0 && pImei != IntPtr.Zero)
+
+            try
             {
-                // Ignores a nonzero return and takes whatever the native call wrote into the
-                // buffer.
-                imei = Marshal.PtrToStringAnsi(pImei);
-            }
-            else
-            {
-                //get MEID if IMEI fetch failed
-                btilReturnCode = BtilFunctions.GetMeid(handle, pImei);
+                //mimic Brew IDE here; try for an IMEI first and then fall back to an MEID if IMEI is not found
+                int btilReturnCode = BtilFunctions.GetImei(handle, pImei);
                 if (btilReturnCode == 0 && pImei != IntPtr.Zero)
                 {
+                    // Ignores a nonzero return and takes whatever the native call wrote into the
+                    // buffer.
                     imei = Marshal.PtrToStringAnsi(pImei);
                 }
+                else
+                {
+                    //get MEID if IMEI fetch failed
+                    btilReturnCode = BtilFunctions.GetMeid(handle, pImei);
+                    if (btilReturnCode == 0 && pImei != IntPtr.Zero)
+                    {
+                        imei = Marshal.PtrToStringAnsi(pImei);
+                    }
+                }
             }
-
-            Marshal.FreeHGlobal(pImei);
+            finally
+            {
+                Marshal.FreeHGlobal(pImei);
+            }
             return imei;
         }
 

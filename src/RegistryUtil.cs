@@ -32,6 +32,9 @@ namespace Btil.Interop
         StringBuilder lpData,
         ref int lpcbData);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern int RegCloseKey(UIntPtr hKey);
+
         /// <summary>
         /// These are the predefined root key handles, which do not need to be opened or closed.
         /// </summary>

@@ -1,9 +1,9 @@
-/* Stand-in for Windows' advapi32.dll on Linux: the two calls that Btil.Interop.RegistryUtil
-   imports, RegOpenKeyEx and RegQueryValueEx, over a text file named by the environment variable
-   STUB_REGISTRY, one value a line: HKEY_LOCAL_MACHINE\<key path>\<value name>=<data>.
-   Keys and value names compare without case, as in the registry. The imports are CharSet.Unicode,
-   so names arrive as UTF-16 and the data goes back as UTF-16. .NET loads it as libadvapi32.dll.so
-   from the program's own folder. */
+/* Stand-in for Windows' advapi32.dll on Linux: the three calls that Btil.Interop.RegistryUtil
+   imports, RegOpenKeyEx, RegQueryValueEx and RegCloseKey, over a text file named by the
+   environment variable STUB_REGISTRY, one value a line:
+   HKEY_LOCAL_MACHINE\<key path>\<value name>=<data>. Keys and value names compare without case,
+   as in the registry. The imports are CharSet.Unicode, so names arrive as UTF-16 and the data
+   goes back as UTF-16. .NET loads it as libadvapi32.dll.so from the program's own folder. */
 #include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -107,5 +107,12 @@ int RegQueryValueEx(uintptr_t key, const uint16_t *valueName, int32_t reserved, 
     }
     memcpy(data, wide, bytes);
     *cbData = (int32_t)bytes;
+    return 0;
+}
+
+/* Frees the handle that RegOpenKeyEx made. */
+int RegCloseKey(uintptr_t key)
+{
+    free((char *)key);
     return 0;
 }
