@@ -17,18 +17,18 @@ namespace Btil.Interop
         static int _refCount;
         static bool _foundDll;
         static string _btilDllName;
-        static string _btilDllLegacylName;
+        static string _btilDllLegacyName;
         static string _systemDllName;
-        static string _systemDllLegacylName;
+        static string _systemDllLegacyName;
 
         static BtilManager()
         {
             _refCount = 0;
             _foundDll = false;
             _btilDllName = "BrewMPBTILExtension.dll";
-            _btilDllLegacylName = "BTILExtension.dll";
+            _btilDllLegacyName = "BTILExtension.dll";
             _systemDllName = "BrewMPSYSTEMExtension.dll";
-            _systemDllLegacylName = "SYSTEMExtension.dll";
+            _systemDllLegacyName = "SYSTEMExtension.dll";
 
             //First check to see if there's a BmpBtil registry value and see if
             //the DLL is there
@@ -70,7 +70,7 @@ namespace Btil.Interop
             //try legacy name if BrewMPBTILExtension.dll load failed
             if(pDll == IntPtr.Zero)
             {
-                btilDllPath = Path.Combine(btilDir, _btilDllLegacylName);
+                btilDllPath = Path.Combine(btilDir, _btilDllLegacyName);
                 if (System.IO.File.Exists(btilDllPath))
                     pDll = Kernel32.LoadLibrary(btilDllPath);
                 if (pDll == IntPtr.Zero)
@@ -111,7 +111,7 @@ namespace Btil.Interop
             // the same directory.
             if (pSystemDll == IntPtr.Zero)
             {
-                systemDllPath = Path.Combine(btilDir, _systemDllLegacylName);
+                systemDllPath = Path.Combine(btilDir, _systemDllLegacyName);
                 var txnLayerDllPath = Path.Combine(btilDir, "TxnLayer.dll");
                 if (System.IO.File.Exists(systemDllPath) && System.IO.File.Exists(txnLayerDllPath))
                 {
@@ -173,8 +173,8 @@ namespace Btil.Interop
 
             //make sure BrewMPBTILExtension.dll or BTILExtension.dll exists in the path
             var btilDllPath = Path.Combine(bmpBtilPath, _btilDllName);
-            var btilDllLegaclyPath = Path.Combine(bmpBtilPath, _btilDllLegacylName);
-            if (!File.Exists(btilDllPath) && !File.Exists(btilDllLegaclyPath))
+            var btilDllLegacyPath = Path.Combine(bmpBtilPath, _btilDllLegacyName);
+            if (!File.Exists(btilDllPath) && !File.Exists(btilDllLegacyPath))
                 return false;
 
             return true;
