@@ -185,7 +185,7 @@ namespace Btil.Interop
         /// 32-bit - LOCAL MACHINE\Software\Qualcomm\BTIL
         /// 64-bit - LOCAL MACHINE\Software\Wow6432Node\Qualcomm\BTIL
         /// </summary>
-        private static string FindBMPBTILPathRegistryValue(int registryHive)
+        private static string FindBMPBTILPathRegistryValue(int registryView)
         {
             var bmpBtilPath = String.Empty;
             UIntPtr hKey;
@@ -194,10 +194,10 @@ namespace Btil.Interop
             int bufferSize = 2048;
             StringBuilder stringBuilder = new StringBuilder(bufferSize);
             uint lpType;
-            int BTILhKeyError = RegistryUtil.RegOpenKeyEx((UIntPtr)RegistryUtil.HKEY_LOCAL_MACHINE,
+            int BTILhKeyError = RegistryUtil.RegOpenKeyEx(RegistryUtil.HKEY_LOCAL_MACHINE,
                         "SOFTWARE\\Qualcomm\\BTIL",
                         0,
-                        RegistryUtil.KEY_QUERY_VALUE | registryHive,
+                        RegistryUtil.KEY_QUERY_VALUE | registryView,
                         out hKey);
             if (BTILhKeyError == 0)
             {
