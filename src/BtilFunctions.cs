@@ -37,7 +37,7 @@ namespace Btil.Interop
     public delegate UInt16 GetImei(UInt32 btilHandle, IntPtr imei);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate UInt16 GetMeid(UInt32 btilHandle, IntPtr esn);
+    public delegate UInt16 GetMeid(UInt32 btilHandle, IntPtr meid);
 
     /// <summary>
     /// These fields stay null until the BtilManager static constructor binds them. They stay null

@@ -308,8 +308,6 @@ namespace Btil.Interop
                 int btilReturnCode = BtilFunctions.GetImei(handle, pImei);
                 if (btilReturnCode == 0 && pImei != IntPtr.Zero)
                 {
-                    // Ignores a nonzero return and takes whatever the native call wrote into the
-                    // buffer.
                     imei = Marshal.PtrToStringAnsi(pImei);
                 }
                 else
